@@ -1,0 +1,14 @@
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed partial class RefSafetyRulesAttribute : Attribute
+    {
+        /// <summary>
+        /// Stores the ref safety rules version given for the module.
+        /// </summary>
+        public RefSafetyRulesAttribute(int m)
+        {
+            this.Version = m;
+        }
+    }
+}
