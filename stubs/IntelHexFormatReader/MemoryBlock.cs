@@ -1,0 +1,28 @@
+// Stand-in for IntelHexFormatReader's memory model, which no registry here serves: a block of
+// cells, one a byte address, each remembering whether a HEX record set it.
+namespace IntelHexFormatReader.Model
+{
+    public class MemoryCell
+    {
+        public int Address { get; internal set; }
+
+        /// <summary>
+        /// A cell that no record sets keeps 0xFF, the value of erased flash.
+        /// </summary>
+        public byte Value { get; internal set; } = 0xFF;
+
+        public bool Modified { get; internal set; }
+    }
+
+    public class MemoryBlock
+    {
+        internal MemoryBlock(int size)
+        {
+            Cells = new MemoryCell[size];
+            for (var address = 0; address < size; address++)
+                Cells[address] = new MemoryCell { Address = address };
+        }
+
+        public MemoryCell[] Cells { get; }
+    }
+}
