@@ -208,7 +208,7 @@ namespace Bat1
             {
                 var state = WriteFragment(command, slice);
 
-                if (state == CommunicationState.Success)
+                if (state == CommunicationState.Ok)
                     break;
 
                 transmissionAttempt++;
@@ -387,13 +387,13 @@ namespace Bat1
                 return CommunicationState.Error;
 
             var status = Adapter.Receive(out readCommand, out _, out _);
-            if (status != CommunicationState.Success)
+            if (status != CommunicationState.Ok)
                 return status;
 
             // Check reply flag and command
             if ((readCommand.Value & Constants.UsbCmdReply) != 0
                 && (readCommand.Value & ~Constants.UsbCmdReply) == (byte)writeCommand)
-                return CommunicationState.Success;
+                return CommunicationState.Ok;
 
             return CommunicationState.Error;
         }
@@ -464,7 +464,8 @@ namespace Bat1
 
         /// <summary>
         /// Recursion with attempt 0, 1 and 2 gives at most three sends. Only send failure, Error
-        /// and Timeout are retried. Any other non-success state returns false at once.
+        /// and IncorrectData (no reply in time) are retried. Any other non-success state returns
+        /// false at once.
         /// </summary>
         private bool Retransmission(byte? sendCommand, uint? sendData, ReadOnlySpan<byte> bufferedSendData, out int? command, out uint? shortData, out byte[] data, int attempt = 0)
         {
@@ -487,10 +488,10 @@ namespace Bat1
                 return Retransmission(sendCommand, sendData, bufferedSendData, out command, out shortData, out data, ++attempt);
 
             var state = Adapter.Receive(out command, out shortData, out data);
-            if (state == CommunicationState.Error || state == CommunicationState.Timeout)
+            if (state == CommunicationState.Error || state == CommunicationState.IncorrectData)
                 return Retransmission(sendCommand, sendData, bufferedSendData, out command, out shortData, out data, ++attempt);
 
-            return state == CommunicationState.Success;
+            return state == CommunicationState.Ok;
         }
 
         private bool Send(byte? sendCommand, uint? sendData, ReadOnlySpan<byte> bufferedSendData)

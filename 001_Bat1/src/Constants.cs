@@ -1,5 +1,6 @@
 using System.Linq;
 using Bat1.Config;
+using Bat1.Filesystem;
 
 namespace Bat1
 {
@@ -41,6 +42,17 @@ namespace Bat1
         /// </summary>
         public const byte UsbCmdReply = 0x80;
 
+        /// <summary>
+        /// Largest payload of a data packet; PacketAdapter.DowngradeCommunicationSpeed lowers it for
+        /// old scales.
+        /// </summary>
+        public static int UsbMaxData { get; set; } = 1024;
+
+        /// <summary>
+        /// A write packet carries a 4-byte command before its data.
+        /// </summary>
+        public static int UsbWriteSize => UsbMaxData - 4;
+
         public const int FileNameLength = 15;
         public const int FileNoteLength = 15;
 
@@ -49,6 +61,28 @@ namespace Bat1
         public const ushort FileClassWildcard = 255;
 
         public const byte FileInvalid = 0;
+
+        /// <summary>
+        /// Names the memory image's file system layout under Operation's names.
+        /// </summary>
+        public const int DirectoriesLimit = FSConstants.FileDirectorySize;
+        public const int BlockCount = FSConstants.FatSize;
+        public const int BlockSize = FSConstants.FilesystemBlockSize;
+        public const ushort FatEof = FSConstants.FatEof;
+        public const ushort FatFree = FSConstants.FatFree;
+        public const char DeletedRec = FSConstants.FileDirectoryDeletedFlag;
+        /// <summary>
+        /// No handle: ends the packed directory dictionary.
+        /// </summary>
+        public const byte DirNone = FileInvalid;
+        /// <summary>
+        /// Any class, when counting and walking the directory.
+        /// </summary>
+        public const ushort ClassNone = FileClassWildcard;
+        /// <summary>
+        /// The block number past the end of a chain; blocks count from 1.
+        /// </summary>
+        public const ushort BlockEoImage = FSConstants.FatInvalidIndex;
         public const int SpareSize = 256;
 
         // [Inno->Pascal] ScaleDevice: TBeepOne

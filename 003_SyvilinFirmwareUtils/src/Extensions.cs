@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.Runtime.CompilerServices;
 using SpanDex;
@@ -27,6 +28,23 @@ namespace Syvilin.FirmwareUtils
     }
 
     public static ushort CalculateCrc(this Span<byte> self) => ((ReadOnlySpan<byte>)self).CalculateCrc();
+
+    public static int LastIndexOf<T>(this IReadOnlyList<T> self, Func<T, bool> predicate)
+    {
+      for (var i = self.Count - 1; i >= 0; i--)
+        if (predicate(self[i]))
+          return i;
+      return -1;
+    }
+
+    /// <summary>
+    /// XORs length bytes from offset with the key, repeated as often as needed.
+    /// </summary>
+    public static void Xor(this Span<byte> self, int offset, int length, byte[] key)
+    {
+      for (var i = 0; i < length; i++)
+        self[offset + i] ^= key[i % key.Length];
+    }
 
     public static string ReadAsciiNativeString(this ref SpanReader reader, int maxLen)
     {

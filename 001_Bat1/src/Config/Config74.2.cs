@@ -8,62 +8,8 @@ namespace Bat1.Config
     /// Settings block layout for firmware 7.3 and 7.4. Weighing is a Weighing74 with plain low and
     /// high sorting limits, and there are no categories or fleshing scores.
     /// </summary>
-    public class Config74 : ConfigBase
+    public partial class Config74 : ConfigBase
     {
-        internal const int Size = 212;
-
-        private Config74()
-        {
-        }
-
-        /// <summary>
-        /// Called by ConfigBase.Parse after the 4 version bytes are consumed, so the reader sits at
-        /// the scale name. Fields must be read in exactly the order ConfigBase.Write emits them.
-        /// </summary>
-        internal static Config74 Parse(ref SpanReader reader, Version fw, Version hw)
-        {
-            var config = new Config74
-            {
-                FirmwareVersion = fw,
-                HardwareVersion = hw,
-                ScaleName = reader.ReadAsciiConfigString(15)
-            };
-            // The password is always 4 raw bytes, and SetPassword rejects any other length.
-            config.SetPassword(reader.ReadSpan(4).ToArray());
-            config.LocaleInfo = LocaleInfo.Read(ref reader);
-            config.UnitsInfo = UnitsInfo.Read(ref reader);
-            config.Sounds = Sounds.Read(ref reader);
-            config.Display = Display.Read(ref reader);
-            config.Printer = Printer.Read(ref reader);
-
-            config.KeyboardTimeout = reader.ReadUInt16LittleEndian();
-            config.PowerOffTimeout = reader.ReadUInt16LittleEndian();
-            config.LastFile = reader.ReadByte();
-            config.EnableFileParameters = reader.ReadBoolFromByte();
-            config.PrinterProtocol = reader.ReadEnum<PrinterProtocol>();
-            // Reserved pad byte. ConfigBase.Write emits 0x00 here, so it is read and discarded to
-            // keep the following fields aligned.
-            reader.ReadByte();
-            // This part is version specific: the 7.x weighing block is 28 bytes with no category
-            // tables.
-            config.Weighing = Weighing74.Read(ref reader);
-            config.StatisticParameters = StatisticParameters.Read(ref reader);
-
-            return config;
-        }
-
-        /// <summary>
-        /// Writes the shared header and common fields first, then the version-specific tail,
-        /// mirroring Parse.
-        /// </summary>
-        internal static void Write(Config74 self, ref SpanWriter writer)
-        {
-            Write((ConfigBase)self, ref writer);
-            // The cast throws InvalidCastException if Weighing was replaced by a non-74 instance.
-            Weighing74.Write((Weighing74)self.Weighing, ref writer);
-            StatisticParameters.Write(self.StatisticParameters, ref writer);
-        }
-
         /// <summary>
         /// Factory defaults for a 7.4.7 scale on hardware 8.4. The version numbers are written back
         /// into the block header, so they must stay within one byte each.

@@ -6,7 +6,7 @@ using Bat1.Utils;
 
 namespace Bat1.Config
 {
-    public class Config74 : ConfigBase
+    public partial class Config74 : ConfigBase
     {
         /// <summary>
         /// Settings block of 0x74 = 116 bytes.

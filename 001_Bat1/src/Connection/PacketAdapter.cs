@@ -8,7 +8,7 @@ namespace Bat1.Connection
     /// Реализует отправку и приём кадров через USB UART. Отвечает
     /// за проверку целостности при передаче данных.
     /// </summary>
-    public sealed class PacketAdapter : IDisposable
+    public sealed class PacketAdapter : IPacketAdapter
     {
         /// <summary>
         /// Line settings applied by CheckConnect when it opens a port; changes take effect only on
@@ -67,6 +67,10 @@ namespace Bat1.Connection
             Parameters.BaudRate = Scale7BaudRate;
             Constants.UsbMaxData = Scale7UsbDatasize;
         }
+
+        public int MaxReadDataSize => Constants.UsbMaxData;
+
+        public int MaxWriteDataSize => Constants.UsbWriteSize;
 
         /// <summary>
         /// Gets and sets serial port timeout setting.
