@@ -447,11 +447,11 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
                 return false;
             if (!IsDigit(fRxBuffer[0]))
                 return false;
-            if (!IsDigit(fRxBuffer[1]))
+            if (!IsDigit(fRxBuffer[3]))
                 return false;
-            // The two digits come minor first then major and are packed as major in the high
-            // nibble: "3\r\n1" gives 0x13.
-            version = ((fRxBuffer[1] - 0x30) << 4) | (fRxBuffer[0] - 0x30);
+            // The two digits come on separate lines, minor first then major, and are packed as
+            // major in the high nibble: "3\r\n1" gives 0x13.
+            version = ((fRxBuffer[3] - 0x30) << 4) | (fRxBuffer[0] - 0x30);
             return true;
         }
 
