@@ -66,7 +66,7 @@ namespace Bat1.Config
 
         /// <summary>
         /// Factory defaults for an 8.0.5 scale on hardware 8.4. Category and fleshing-score slots
-        /// not filled below stay null.
+        /// not filled below are empty, as the scale stores an unused slot.
         /// </summary>
         public static Config80 CreateDefaultConfig()
         {
@@ -151,15 +151,19 @@ namespace Bat1.Config
             // Sorting80 creates its arrays with null slots, so the defaults are filled in after
             // construction.
             var sorting = ((Weighing80)result.Weighing).Sorting;
-            // Only slot 0 gets a category. Slots 1 to 9 remain null, and Write passes each slot to
-            // SortingCategory.Write.
+            // Only slot 0 gets a category. Slots 1 to 15 are empty, because Write passes each slot
+            // to SortingCategory.Write.
             sorting.Categories[0] = new SortingCategory { LowLimit = 0, HighLimit = 1, Name = "DEFAULT" };
-
-            // Nine score names fill slots 0 to 8 of the 19. Slots 9 to 18 remain null.
-            var fleshingScoreNames = new[] { "1", "1.5", "2", "2.5", "3", "3.5", "4", "4.5", "5" };
-            for (var i = 0; i < fleshingScoreNames.Length; i++)
+            for (var i = 1; i < sorting.Categories.Length; i++)
             {
-                sorting.FleshingScores[i] = new FleshingScore { Name = fleshingScoreNames[i] };
+                sorting.Categories[i] = new SortingCategory { Name = string.Empty };
+            }
+
+            // Nine score names fill slots 0 to 8 of the 16. Slots 9 to 15 are empty.
+            var fleshingScoreNames = new[] { "1", "1.5", "2", "2.5", "3", "3.5", "4", "4.5", "5" };
+            for (var i = 0; i < sorting.FleshingScores.Length; i++)
+            {
+                sorting.FleshingScores[i] = new FleshingScore { Name = i < fleshingScoreNames.Length ? fleshingScoreNames[i] : string.Empty };
             }
 
             return result;
