@@ -15,8 +15,8 @@ namespace SimulatedDevices
     /// </summary>
     public class SimulatedLpcBootLoader : SimulatedDevice
     {
-        public const int FlashSize = 512000;
-        public const int RamAddress = 0x40000000;
+        private const int FlashSize = 512000;
+        private const int RamAddress = 0x40000000;
         private const int PartId = 0x0002FF25;
         private const int BootMajor = 2;
         private const int BootMinor = 1;
