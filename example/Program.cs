@@ -38,7 +38,7 @@ namespace Example
                 Bfw1Converter.Hex2Bfw(args[0], bfw, "EXAMPLE FIRMWARE", new Version(8, 0, 5));
                 firmware = BfwFile.Load(bfw);
             }
-            catch (Exception e) when (e is IOException || e is InvalidDataException || e is InvalidOperationException)
+            catch (Exception e) when (e is IOException || e is InvalidDataException)
             {
                 Console.Error.WriteLine($"Cannot convert {args[0]}: {e.Message}");
                 return 1;
