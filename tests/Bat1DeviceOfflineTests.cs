@@ -78,7 +78,7 @@ namespace Tests
             var defaults = Config74.CreateDefaultConfig();
             Assert.Equal(new Version(7, 4, 7), defaults.FirmwareVersion);
             Assert.Equal("SCALE 1", defaults.ScaleName);
-            Assert.Equal((WeightUnits.g, 30000u), (defaults.UnitsInfo.Units, defaults.UnitsInfo.Range));
+            Assert.Equal((WeightUnits.kg, 30000u), (defaults.UnitsInfo.Units, defaults.UnitsInfo.Range));
             var defaultWeighing = Assert.IsType<Weighing74>(defaults.Weighing);
             Assert.Equal((1000, 2000), (defaultWeighing.Sorting.LowLimit, defaultWeighing.Sorting.HighLimit));
         }
@@ -99,6 +99,7 @@ namespace Tests
             Assert.Equal(DateFormat.DDMMYYYY, international.Settings.DateFormat);
             Assert.Equal((Language.Japanese, CountryTable.LocaleType.Japan),
                 (table[Country.Japan].Language, table[Country.Japan].LocaleType));
+            Assert.Equal(CountryTable.LocaleType.US, table[Country.USA].LocaleType);
         }
 
         [Fact]

@@ -69,7 +69,7 @@ namespace Bat1
         private static readonly System.Collections.Generic.Dictionary<Country, LocaleSettings> CountryLocale = new System.Collections.Generic.Dictionary<Country, LocaleSettings>
             {
                 { Country.Other, new LocaleSettings{ Language = Language.English, LocaleType = LocaleType.Default}},
-                { Country.USA, new LocaleSettings{ Language = Language.English, LocaleType = LocaleType.DMY_DD_24_C_NO}},
+                { Country.USA, new LocaleSettings{ Language = Language.English, LocaleType = LocaleType.US}},
                 { Country.UK, new LocaleSettings{ Language = Language.English, LocaleType = LocaleType.DMY_DD_24_C_NO}},
                 { Country.Spain, new LocaleSettings{ Language = Language.Spanish, LocaleType = LocaleType.DMY_SS_24_C_NO}},
                 { Country.Australia, new LocaleSettings{ Language = Language.English, LocaleType = LocaleType.DMY_SS_12_C_NO}},

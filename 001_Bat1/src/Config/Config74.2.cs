@@ -38,7 +38,7 @@ namespace Bat1.Config
                 UnitsInfo = new UnitsInfo
                 {
                     Range = 30000,
-                    Units = Syvilin.Bat.Common.Units.WeightUnits.g,
+                    Units = Syvilin.Bat.Common.Units.WeightUnits.kg,
                     Decimals = 3,
                     MaxDivision = 100,
                     Division = 1
