@@ -82,7 +82,8 @@ namespace Tests
             device.SetWeighingUnits(WeightUnits.g);
             device.SetWeighingCapacity(WeighingCapacity.Two);
             device.SetLowLimit(1500);
-            device.SetCategoryName(1, "LIGHT");
+            device.SetCategoryName(1, "LIGHT BIRDS 123");
+            device.SetFleshingScoreName(2, "FLESHING SCORE2");
             Assert.True(device.SaveDevice());
 
             using var again = new Bat1Device(new PacketAdapter());
@@ -91,7 +92,8 @@ namespace Tests
             Assert.Equal(WeightUnits.g, again.GetWeighingUnits());
             Assert.Equal(WeighingCapacity.Two, again.GetWeighingCapacity());
             Assert.Equal(1500, again.GetLowLimit());
-            Assert.Equal("LIGHT", again.GetCategoryName(1));
+            Assert.Equal("LIGHT BIRDS 123", again.GetCategoryName(1));
+            Assert.Equal("FLESHING SCORE2", again.GetFleshingScoreName(2));
 
             var block = scale.Memory.AsSpan(SimulatedScale.ConfigurationAddress, SimulatedScale.ConfigurationSize);
             ushort sum = 0;

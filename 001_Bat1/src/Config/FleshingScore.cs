@@ -22,8 +22,8 @@ namespace Bat1.Config
             set
             {
                 if (value == null) throw new ArgumentNullException(nameof(value));
-                // At most 14 characters are accepted, and null throws.
-                if (value.Length >= 15)
+                // At most 15 characters are accepted, and null throws.
+                if (value.Length > 15)
                 {
                     throw new ArgumentException(
                         "String is longer than maximum allowed 15 characters.",

@@ -23,9 +23,8 @@ namespace Bat1.Config
             set
             {
                 if (value == null) throw new ArgumentNullException(nameof(value));
-                // Names of 15 or more characters are rejected, so at most 14 are allowed, even
-                // though the field is written with width 15.
-                if (value.Length >= 15)
+                // At most 15 characters are allowed, the width the field is written with.
+                if (value.Length > 15)
                 {
                     throw new ArgumentException(
                         "String is longer than maximum allowed 15 characters.",
