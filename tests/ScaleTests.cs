@@ -160,6 +160,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ClearedGroupIsSavedWithoutItsFiles()
+        {
+            SaveTwoFilesAndAGroup();
+            device.GroupClearFiles(0);
+            Assert.True(device.SaveDevice());
+
+            using var again = new Bat1Device(new PacketAdapter());
+            Assert.True(again.LoadDevice(true));
+            Assert.Equal(0, again.GetGroupFilesCount(0));
+        }
+
+        [Fact]
         public void EstimationFromScaleMatchesEstimationFromMemory()
         {
             SaveTwoFilesAndAGroup();

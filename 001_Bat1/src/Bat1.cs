@@ -998,6 +998,8 @@ public class Bat1 : BatDevice, IBat1RwAction, IBat1Eeprom, IBat1Configuration, I
     protected void SaveGroup(int groupIndex)
     {
         var group = this.Groups[groupIndex];
+        // The bitset is rebuilt from the file list, so bits of old handles and removed files go.
+        Array.Clear(group.Group.DataSet);
 
         for (var fileIndex = 0; fileIndex < group.FilesCount; fileIndex++)
         {

@@ -779,6 +779,8 @@ namespace Bat1
 		protected void SaveGroup(int groupIndex)
 		{
 			var group = Groups[groupIndex];
+			// The bitset is rebuilt from the file list, so bits of old handles and removed files go.
+			group.Group.SetDataSet(new byte[Group.Size]);
 
 			byte[] fileIndex = group.GetFileIndex();
 			for (var i = 0; i < group.FilesCount; i++)
