@@ -172,6 +172,27 @@ namespace Tests
         }
 
         [Fact]
+        public void PoundSamplesAreHeldInGramsAndSavedBackInPounds()
+        {
+            SaveTwoFilesAndAGroup();
+            using (var setup = new Bat1Device(new PacketAdapter()))
+            {
+                Assert.True(setup.LoadConfiguration());
+                setup.SetWeighingUnits(WeightUnits.lb);
+                Assert.True(setup.SaveDevice());
+            }
+
+            Assert.True(device.LoadDevice(true));
+            Assert.Equal(1.001 * 453.59237, device.GetSampleWeight(1, 1), 6);
+            device.SetFileNote(1, "SAVED AGAIN");
+            Assert.True(device.SaveDevice());
+
+            using var again = new Bat1Device(new PacketAdapter());
+            Assert.True(again.LoadDevice(true));
+            Assert.Equal(1.001 * 453.59237, again.GetSampleWeight(1, 1), 6);
+        }
+
+        [Fact]
         public void EstimationFromScaleMatchesEstimationFromMemory()
         {
             SaveTwoFilesAndAGroup();

@@ -377,7 +377,18 @@ public class Bat1 : BatDevice, IBat1RwAction, IBat1Eeprom, IBat1Configuration, I
             // block.
             var samplesSize = this.Files[fileIndex].SamplesCount * 9;
             var writer = new SpanWriter(samplesSize);
-            SdbRecord.Write(this.Files[fileIndex].Samples, ref writer);
+            foreach (var sample in this.Files[fileIndex].Samples)
+            {
+                // Pound samples are held in grams, so they are written back as the raw pounds read.
+                var weight = sample.Weight;
+                if (this.Config.UnitsInfo.Units == Syvilin.Bat.Common.Units.WeightUnits.Pound)
+                {
+                    sample.Weight = Syvilin.Bat.Common.Units.Conversion.ConvertWeight.Convert(weight, Syvilin.Bat.Common.Units.WeightUnits.Gram, Syvilin.Bat.Common.Units.WeightUnits.Pound) * weightMultiplierCorrection;
+                }
+
+                SdbRecord.Write(sample, ref writer);
+                sample.Weight = weight;
+            }
 
             if (!this.FileWrite(writer.ToArray(), samplesSize))
             {

@@ -275,7 +275,15 @@ namespace Bat1
 				// after the weighing record.
 				var bufferSize = samplesCount * sampleSize;
 				var writer = new SpanWriter(bufferSize);
-				SdbRecord.Write(Files[fileIndex].GetSamples(), ref writer);
+				foreach (var sample in Files[fileIndex].GetSamples())
+				{
+					// Pound samples are held in grams, so they are written back as the scale's raw pounds.
+					var weight = sample.Weight;
+					if (Config.UnitsInfo.Units == WeightUnits.lb)
+						sample.Weight = ConvertWeight.Convert(weight, WeightUnits.g, WeightUnits.lb) * weightMultiplierCorrection;
+					SdbRecord.Write(sample, ref writer);
+					sample.Weight = weight;
+				}
 
 				if (!FileWrite(writer.ToArray(), bufferSize))
 				{
@@ -688,7 +696,7 @@ namespace Bat1
 				return;
 
 			foreach (var sample in samples)
-				sample.Weight = ConvertWeight.Convert(sample.Weight / weightMultiplierCorrection, WeightUnits.lb, WeightUnits.kg);
+				sample.Weight = ConvertWeight.Convert(sample.Weight / weightMultiplierCorrection, WeightUnits.lb, WeightUnits.g);
 		}
 
 		private static byte[] LoadSamplesFromData(int samplesSize, Operation fsUtil)
