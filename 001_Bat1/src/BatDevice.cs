@@ -469,8 +469,6 @@ namespace Bat1
         /// </summary>
         private bool Retransmission(byte? sendCommand, uint? sendData, ReadOnlySpan<byte> bufferedSendData, out int? command, out uint? shortData, out byte[] data, int attempt = 0)
         {
-            transmissionAttempt++;
-
             // Prepare for read 
             command = null;
             shortData = null;

@@ -134,10 +134,10 @@ namespace Bat1.Config
         {
             var hwByte = reader.ReadByte();
             var hardwareVersion =
-                hwByte.ToString(@"x", CultureInfo.InvariantCulture);
-            // A raw value of 1 gives the single digit "1" and is mapped to 7.5, so the two-digit
-            // indexing below does not fail.
-            if (hardwareVersion == "1")
+                hwByte.ToString(@"x2", CultureInfo.InvariantCulture);
+            // A raw value of 1 gives "01" and is mapped to 7.5. Bytes below 0x10 keep a leading
+            // zero, so the two-digit indexing below does not fail.
+            if (hardwareVersion == "01")
                 hardwareVersion = "75";
             // GetNumericValue returns -1 for the digits a to f, so raw bytes whose nibbles are
             // above 9 yield negative parts.

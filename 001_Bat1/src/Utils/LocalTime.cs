@@ -19,7 +19,7 @@ namespace Bat1.Utils
         {
             if(t != null)
             return new DateTime(2000 + t.Year, t.Month, t.Day, t.Hour, t.Min, t.Sec);
-            else return new DateTime(2000);
+            else return new DateTime(2000, 1, 1);
         }
 
         public static implicit operator LocalTime(DateTime t)
