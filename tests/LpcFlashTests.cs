@@ -104,8 +104,32 @@ namespace Tests
         {
             Assert.True(flash.GetDeviceInfo());
 
-            Assert.False(flash.WriteFlash(0, new byte[LpcFlash.GetFlashSize() + 4], LpcFlash.GetFlashSize() + 4));
+            Assert.False(flash.WriteFlash(0, new byte[flash.GetFlashSize() + 4], flash.GetFlashSize() + 4));
             Assert.False(flash.WriteFlash(256, image, image.Length));
+        }
+
+        [Fact]
+        public void WriteFlashKeepsToTheSectorsOfASmallerPart()
+        {
+            var lpc2131 = new SimulatedLpcBootLoader("LPC2131 boot loader", 0x2131, 0x0002FF01, 8);
+            FTDI.PlugIn(lpc2131);
+            flash.SetCom(new UsbUart(), new UsbUartSettings("LPC2131 boot loader"));
+            try
+            {
+                Assert.True(flash.GetDeviceInfo());
+                Assert.Equal("LPC2131", flash.Device);
+
+                Assert.True(flash.WriteFlash(0, image, image.Length));
+                var read = new byte[image.Length];
+                Assert.True(flash.ReadFlash(0, ref read, read.Length));
+                Assert.Equal(image, read);
+                Assert.False(flash.WriteFlash(0, new byte[32768 + 4], 32768 + 4));
+            }
+            finally
+            {
+                flash.Close();
+                FTDI.Unplug(lpc2131);
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
-// Stand-in (simulated device) for an LPC2138 processor's serial boot loader, reached through the
-// stand-in USB driver, so that LpcFlash runs through UsbUart on machines that lack the hardware.
+// Stand-in (simulated device) for an LPC213x processor's serial boot loader, an LPC2138 unless told
+// otherwise, reached through the stand-in USB driver, so that LpcFlash runs through UsbUart on
+// machines that lack the hardware.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,9 +16,7 @@ namespace SimulatedDevices
     /// </summary>
     public class SimulatedLpcBootLoader : SimulatedDevice
     {
-        private const int FlashSize = 512000;
         private const int RamAddress = 0x40000000;
-        private const int PartId = 0x0002FF25;
         private const int BootMajor = 2;
         private const int BootMinor = 1;
         private const int UnlockCode = 23130;
@@ -31,9 +30,10 @@ namespace SimulatedDevices
             DstAddrNotMapped = 5, CountError = 6, InvalidSector = 7, SectorNotBlank = 8, NotPrepared = 9,
             CompareError = 10, ParamError = 12, AddrError = 13, AddrNotMapped = 14, CmdLocked = 15, InvalidCode = 16;
 
-        private readonly byte[] flash = Enumerable.Repeat((byte)0xFF, FlashSize).ToArray();
+        private readonly int partId;
+        private readonly byte[] flash;
         private readonly byte[] ram = new byte[32768];
-        private readonly bool[] prepared = new bool[27];
+        private readonly bool[] prepared;
         private readonly List<byte> line = new List<byte>();
         private readonly List<byte> block = new List<byte>();
         private Mode mode = Mode.UserCode;
@@ -43,9 +43,15 @@ namespace SimulatedDevices
         private int dataAddress;
         private int dataLeft;
 
-        public SimulatedLpcBootLoader(string description, uint locId)
+        /// <summary>
+        /// The part's flash holds sectors 0 to sectors - 1: an LPC2131 has 8, an LPC2138 27.
+        /// </summary>
+        public SimulatedLpcBootLoader(string description, uint locId, int partId = 0x0002FF25, int sectors = 27)
             : base(description, locId)
         {
+            this.partId = partId;
+            flash = Enumerable.Repeat((byte)0xFF, SectorStart(sectors)).ToArray();
+            prepared = new bool[sectors];
         }
 
         public static string BootCodeVersion => BootMajor + "." + BootMinor;
@@ -145,7 +151,7 @@ namespace SimulatedDevices
                     break;
                 case "J1":
                     Send(Success);
-                    Send(PartId);
+                    Send(partId);
                     break;
                 case "K1":
                     // Minor first, then major, one digit a line.

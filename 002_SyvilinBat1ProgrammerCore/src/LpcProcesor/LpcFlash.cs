@@ -315,17 +315,35 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
         }
 
         /// <summary>
-        /// Values match the accepted parts: 27 sectors numbered 0 to 26, eight 4K, fourteen 32K,
-        /// then five 4K.
+        /// The accepted parts number their sectors from 0: eight 4K, then up to fourteen 32K, then
+        /// on the LPC2138 five 4K, 27 sectors in all. Until GetDeviceInfo has read the part, the
+        /// LPC2138 is assumed.
         /// </summary>
-        public static int GetFlashSize()
+        public int GetFlashSize()
         {
-            return 512000;
+            int size = 0;
+            for (int sector = 0; sector <= GetLastSector(); sector++)
+            {
+                size += GetSectorSize(sector);
+            }
+            return size;
         }
 
-        public static int GetLastSector()
+        public int GetLastSector()
         {
-            return 26;
+            switch (fPartId)
+            {
+                case 0x0002FF01:
+                    return 7;
+                case 0x0002FF11:
+                    return 8;
+                case 0x0002FF12:
+                    return 10;
+                case 0x0002FF23:
+                    return 14;
+                default:
+                    return 26;
+            }
         }
 
         public static int GetRamSize()
