@@ -46,8 +46,6 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
 
             for (int i = 0; i < 3; i++)
             {
-                once = false;
-
                 if (!EnterProgramming())
                 {
                     Thread.Sleep(100);
@@ -68,7 +66,7 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
                 break;
             }
 
-            // Programming mode was never entered, so there is nothing to reset.
+            // Programming mode was never entered in any attempt, so there is nothing to reset.
             if (!once)
             {
                 return false;
@@ -184,6 +182,8 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
                 }
 
                 Array.Copy(data, dataIdx, buff, 0, n);
+                // The rest stays erased, so a rounded-up last chunk writes no bytes of an earlier sector.
+                Array.Fill(buff, (byte)0xFF, n, buff.Length - n);
 
                 if (!WriteFlashSector(buffIdx, address, buff, n))
                 {
