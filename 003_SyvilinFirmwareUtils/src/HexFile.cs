@@ -31,6 +31,7 @@ namespace Syvilin.FirmwareUtils {
       return new HexFile {
         FileName = fileName,
         CodeMinAddress = (uint)mem.Cells.Min(mc => mc.Address),
+        CodeStartAddress = mem.StartAddress,
         code = code
       };
     }

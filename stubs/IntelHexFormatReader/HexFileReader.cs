@@ -3,6 +3,7 @@
 // segment and linear addresses) into a memory block, checks each record's checksum and length, and
 // throws an IOException naming the line that is not a valid record.
 using System;
+using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -60,9 +61,13 @@ namespace IntelHexFormatReader
                         baseAddress = (data[0] << 8 | data[1]) << 16;
                         break;
                     case 0x03:
-                    case 0x05:
-                        // A start address says where the code runs from; it sets no memory.
+                        // A start address says where the code runs from (here CS:IP); it sets no memory.
                         ExpectLength(dataLength, 4, lineNumber);
+                        block.StartAddress = (uint)(BinaryPrimitives.ReadUInt16BigEndian(data) << 4) + BinaryPrimitives.ReadUInt16BigEndian(data[2..]);
+                        break;
+                    case 0x05:
+                        ExpectLength(dataLength, 4, lineNumber);
+                        block.StartAddress = BinaryPrimitives.ReadUInt32BigEndian(data);
                         break;
                     default:
                         throw Error(lineNumber, $"unknown record type {type:X2}");

@@ -1,5 +1,5 @@
 // Stand-in for IntelHexFormatReader's memory model, which no registry here serves: a block of
-// cells, one a byte address, each remembering whether a HEX record set it.
+// cells, one a byte address, each remembering whether a HEX record set it, and the start address.
 namespace IntelHexFormatReader.Model
 {
     public class MemoryCell
@@ -24,5 +24,10 @@ namespace IntelHexFormatReader.Model
         }
 
         public MemoryCell[] Cells { get; }
+
+        /// <summary>
+        /// Where the code starts running, from a start address record; 0 without one.
+        /// </summary>
+        public uint StartAddress { get; internal set; }
     }
 }
