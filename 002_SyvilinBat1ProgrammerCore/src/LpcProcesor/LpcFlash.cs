@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Syvilin.Bat1.Programmer.Core.LpcProcesor.Enums;
 
 namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
 {
@@ -88,19 +89,19 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
             // Only these part ids are accepted; any other id fails even though it was read.
             switch (fPartId)
             {
-                case 0x0002FF01:
+                case (int)PartIdentification.LPC2131:
                     Device = "LPC2131";
                     break;
-                case 0x0002FF11:
+                case (int)PartIdentification.LPC2132:
                     Device = "LPC2132";
                     break;
-                case 0x0002FF12:
+                case (int)PartIdentification.LPC2134:
                     Device = "LPC2134";
                     break;
-                case 0x0002FF23:
+                case (int)PartIdentification.LPC2136:
                     Device = "LPC2136";
                     break;
-                case 0x0002FF25:
+                case (int)PartIdentification.LPC2138:
                     Device = "LPC2138";
                     break;
                 default:
@@ -333,13 +334,13 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
         {
             switch (fPartId)
             {
-                case 0x0002FF01:
+                case (int)PartIdentification.LPC2131:
                     return 7;
-                case 0x0002FF11:
+                case (int)PartIdentification.LPC2132:
                     return 8;
-                case 0x0002FF12:
+                case (int)PartIdentification.LPC2134:
                     return 10;
-                case 0x0002FF23:
+                case (int)PartIdentification.LPC2136:
                     return 14;
                 default:
                     return 26;
