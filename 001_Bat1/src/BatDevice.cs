@@ -261,7 +261,7 @@ namespace Bat1
 
             // A directory item must be exactly 48 bytes. Any other length leaves item null and
             // returns false.
-            if (buffer.Length != 48)
+            if (buffer.Length != UsbDirectoryItem.Size)
                 return false;
 
             item = UsbDirectoryItem.Parse(buffer);
@@ -300,7 +300,7 @@ namespace Bat1
             // This Cmd value must match the one the reply is checked against below.
             var command = new CommandFileCreate
             {
-                Cmd = 17,
+                Cmd = (uint)CommandCode.FileCreate,
                 Class = @class, 
                 Name = name, 
                 Note = note
@@ -317,7 +317,7 @@ namespace Bat1
             // command.
             if ((readCommand.Value & Constants.UsbCmdReply) == 0)
                 return false;
-            if ((readCommand.Value & ~Constants.UsbCmdReply) != 17)
+            if ((readCommand.Value & ~Constants.UsbCmdReply) != (byte)CommandCode.FileCreate)
                 return false;
             handle = (int)shortData.Value;
             return true;
