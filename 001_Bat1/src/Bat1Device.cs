@@ -43,8 +43,8 @@ namespace Bat1
 		/// it is 12 bytes long. The watchdog record starts 36 bytes after the serial info and is 8
 		/// bytes long.
 		/// </summary>
-		private const int exceptionInfoOffset = 0x3094 + 24;
-		private const int watchdogInfoDataOffset = 0x3094 + 36;
+		private const int exceptionInfoOffset = serialInfoOffset + SerialInfo.Size;
+		private const int watchdogInfoDataOffset = exceptionInfoOffset + ExceptionInfo.Size;
 
 		private const double weightMultiplierCorrection = 1000.0;
 
@@ -62,7 +62,7 @@ namespace Bat1
 			// configuration and is marked current, so the first save records it as LastFile.
 			return new FileEntry
 			{
-				Info = new UsbDirectoryItem { Class = 1, Info = new DirectoryInfo { Created = DateTime.Now, Name = "FILE000" } },
+				Info = new UsbDirectoryItem { Class = (ushort)ClassType.SDB, Info = new DirectoryInfo { Created = DateTime.Now, Name = Constants.Bat1DefaultFile } },
 				Config = Config.Weighing.DeepClone(),
 				Current = true
 			};
@@ -95,11 +95,11 @@ namespace Bat1
 			// Only firmware 8.0 (756 bytes) and 7.3/7.4 (116 bytes) are recognized. Any other
 			// version throws, and so does every caller that depends on this method.
 			if (firmwareVersion.Major == 8 && firmwareVersion.Minor == 0)
-				return 756;
+				return Config80.Size;
 
 			if (firmwareVersion.Major == 7 && (firmwareVersion.Minor == 4 || firmwareVersion.Minor == 3))
 			{
-				return 116;
+				return Config74.Size;
 			}
 
 			// The same version table also appears in SerializeConfiguration and GetWeighingSize,
@@ -142,14 +142,14 @@ namespace Bat1
 
 			// Group records have a fixed size of 25 bytes. LoadGroupData skips any group whose
 			// file size differs.
-			int groupSize = 25;
+			int groupSize = Group.Size;
 
 			for (var i = 0; i < directoryItemsCount; i++)
 			{
 				if (!DirectoryNext(out var item))
 					return false;
 
-				if (item.Class == 1)
+				if (item.Class == (ushort)ClassType.SDB)
 				{
 					var file = new FileEntry { Info = item };
 					// FilesCount is passed as the index this file will take once it is added.
@@ -160,7 +160,7 @@ namespace Bat1
 
 					Files.Add(file);
 				}
-				else if (item.Class == 2)
+				else if (item.Class == (ushort)ClassType.GRP)
 				{
 					GroupEntry group = new GroupEntry { Info = item };
 
@@ -255,7 +255,7 @@ namespace Bat1
 
 		private bool SaveFile(int fileIndex, Func<WeighingBase, byte[]> weighingConfigSerializer, int weighingSize)
 		{
-			if (!FileCreate(Files[fileIndex].Info.Info.Name, Files[fileIndex].Info.Info.Note, 1, out int fileHandle))
+			if (!FileCreate(Files[fileIndex].Info.Info.Name, Files[fileIndex].Info.Info.Note, (ushort)ClassType.SDB, out int fileHandle))
 			{
 				FileClose();
 				return false;
@@ -270,7 +270,7 @@ namespace Bat1
 			var samplesCount = Files[fileIndex].SamplesCount;
 			if (samplesCount > 0)
 			{
-				var sampleSize = 9;
+				var sampleSize = SdbRecord.Size;
 				// Samples are packed as 9 bytes each, for example 10 samples give a 90-byte write
 				// after the weighing record.
 				var bufferSize = samplesCount * sampleSize;
@@ -305,13 +305,13 @@ namespace Bat1
 			// the written data reflects the current file handles.
 			SaveGroup(groupIndex);
 
-			if (!FileCreate(Groups[groupIndex].Info.Info.Name, Groups[groupIndex].Info.Info.Note, 2, out int fileHandle))
+			if (!FileCreate(Groups[groupIndex].Info.Info.Name, Groups[groupIndex].Info.Info.Note, (ushort)ClassType.GRP, out int fileHandle))
 			{
 				FileClose();
 				return false;
 			}
 
-			var groupSize = 25;
+			var groupSize = Group.Size;
 			var group = Group.Serialize(Groups[groupIndex].Group);
 
 			if (!FileWrite(@group, groupSize))
@@ -375,12 +375,12 @@ namespace Bat1
 			SpanWriter rawConfig;
 			if (Config.FirmwareVersion.Major == 8 && Config.FirmwareVersion.Minor == 0)
 			{
-				rawConfig = new SpanWriter(756);
+				rawConfig = new SpanWriter(Config80.Size);
 				Config80.Write((Config80)Config, ref rawConfig);
 			}
 			else if (Config.FirmwareVersion.Major == 7 && (Config.FirmwareVersion.Minor == 4 || Config.FirmwareVersion.Minor == 3))
 			{
-				rawConfig = new SpanWriter(116);
+				rawConfig = new SpanWriter(Config74.Size);
 				Config74.Write((Config74)Config, ref rawConfig);
 			}
 			else
@@ -402,7 +402,7 @@ namespace Bat1
 		/// </summary>
 		public bool LoadEstimation(ref int promile)
 		{
-			const int estimatedCurrentSize = 105728;
+			const int estimatedCurrentSize = FSConstants.FilesystemCapacity;
 
 			int size = 0;
 
@@ -416,7 +416,7 @@ namespace Bat1
 				if (!DirectoryNext(out var item))
 					return false;
 
-				if (item.Class == 1)
+				if (item.Class == (ushort)ClassType.SDB)
 				{
 					size += item.Info.FileSize;
 				}
@@ -430,9 +430,9 @@ namespace Bat1
 
 		public void SaveEstimation(ref int promile)
 		{
-			var sampleSize = 9;
+			var sampleSize = SdbRecord.Size;
 
-			const int estimatedCurrentSize = 105728;
+			const int estimatedCurrentSize = FSConstants.FilesystemCapacity;
 			var weighingSize = GetWeighingSize();
 
 			var size = 0;
@@ -449,11 +449,11 @@ namespace Bat1
 
 		public bool LoadCrashInfo()
 		{
-			if (!ReadEeprom(exceptionInfoOffset, out var excBuf, 12))
+			if (!ReadEeprom(exceptionInfoOffset, out var excBuf, ExceptionInfo.Size))
 				return false;
 			ExceptionInfo = ExceptionInfo.Parse(excBuf);
 
-			if (!ReadEeprom(watchdogInfoDataOffset, out var watchdogBuf, 8))
+			if (!ReadEeprom(watchdogInfoDataOffset, out var watchdogBuf, WatchdogInfo.Size))
 				return false;
 
 			WatchdogInfo = WatchdogInfo.Parse(watchdogBuf);
@@ -592,7 +592,7 @@ namespace Bat1
 			if (dataSize < 0)
 				throw new ArgumentException($"Wrong file configuration size");
 
-			const int sampleSize = 9;
+			const int sampleSize = SdbRecord.Size;
 
 			if (dataSize % sampleSize != 0)
 				throw new CorruptedFilesystemException("Wrong file size");
@@ -639,7 +639,7 @@ namespace Bat1
 			// Only a buffer of exactly 668 bytes, the 8.0 weighing size from GetWeighingSize, is
 			// read as Weighing80. Every other non-empty length, including the 28-byte 7.x record,
 			// is read as Weighing74.
-			weighing = buffer.Length != 668 ? (WeighingBase)Weighing74.Read(ref reader) : Weighing80.Read(ref reader);
+			weighing = buffer.Length != Weighing80.Size ? (WeighingBase)Weighing74.Read(ref reader) : Weighing80.Read(ref reader);
 			return true;
 		}
 
@@ -677,7 +677,7 @@ namespace Bat1
 		{
 			samples = null;
 
-			const int sampleSize = 9;
+			const int sampleSize = SdbRecord.Size;
 
 			int samplesSize = sampleSize * samplesCount;
 
@@ -727,7 +727,7 @@ namespace Bat1
 			// The configuration slice is always 756 bytes, the 8.0 size, whatever firmware the
 			// image came from. A 7.x image therefore has extra bytes beyond its 116-byte layout
 			// inside the slice.
-			var configData = buffer.Slice(configurationOffset, 756);
+			var configData = buffer.Slice(configurationOffset, Config80.Size);
 			var config = ConfigBase.Parse(configData);
 			// The configuration is marked dirty so that the next SaveDevice writes this image's
 			// configuration to the scale.
@@ -740,11 +740,11 @@ namespace Bat1
 		{
 			if (Config.FirmwareVersion.Major == 8 && Config.FirmwareVersion.Minor == 0)
 			{
-				return 668;
+				return Weighing80.Size;
 			}
 
 			if (Config.FirmwareVersion.Major == 7 && (Config.FirmwareVersion.Minor == 4 || Config.FirmwareVersion.Minor == 3))
-				return 28;
+				return Weighing74.Size;
 
 			throw new NotSupportedException(string.Format(CultureInfo.InvariantCulture, Resources.FwNotSupported, Config.FirmwareVersion));
 		}
@@ -1012,9 +1012,9 @@ namespace Bat1
 		{
 			// Capacity Two is recognized only by an exact range match: 50000 for g or kg, or 99999
 			// for lb. Any other range reports One.
-			if ((Config.UnitsInfo.Units == WeightUnits.g && Config.UnitsInfo.Range == 50000) ||  // capacity: 50 kg
-				(Config.UnitsInfo.Units == WeightUnits.kg && Config.UnitsInfo.Range == 50000) ||
-				(Config.UnitsInfo.Units == WeightUnits.lb && Config.UnitsInfo.Range == 99999))
+			if ((Config.UnitsInfo.Units == WeightUnits.g && Config.UnitsInfo.Range == Constants.UnitsGramExtendedRange) ||  // capacity: 50 kg
+				(Config.UnitsInfo.Units == WeightUnits.kg && Config.UnitsInfo.Range == Constants.UnitsKilogramExtendedRange) ||
+				(Config.UnitsInfo.Units == WeightUnits.lb && Config.UnitsInfo.Range == Constants.UnitsPoundExtendedRange))
 				return WeighingCapacity.Two;
 
 			return WeighingCapacity.One;
@@ -1029,13 +1029,13 @@ namespace Bat1
 				switch (Config.UnitsInfo.Units)
 				{
 					case WeightUnits.g: // 30kg or 50kg
-						Config.UnitsInfo.Range = (uint)(capacity == WeighingCapacity.Two ? 50000 : 30000);
+						Config.UnitsInfo.Range = capacity == WeighingCapacity.Two ? Constants.UnitsGramExtendedRange : Constants.UnitsGramRange;
 						break;
 					case WeightUnits.kg: // 30kg or 50kg
-						Config.UnitsInfo.Range = (uint)(capacity == WeighingCapacity.Two ? 50000 : 30000);
+						Config.UnitsInfo.Range = capacity == WeighingCapacity.Two ? Constants.UnitsKilogramExtendedRange : Constants.UnitsKilogramRange;
 						break;
 					case WeightUnits.lb: // 60lb or 100lb
-						Config.UnitsInfo.Range = (uint)(capacity == WeighingCapacity.Two ? 99999 : 60000);
+						Config.UnitsInfo.Range = capacity == WeighingCapacity.Two ? Constants.UnitsPoundExtendedRange : Constants.UnitsPoundRange;
 						break;
 				}
 			});
@@ -1359,7 +1359,7 @@ namespace Bat1
 
 		public int GetMaximumCategoryNameSize()
 		{
-			return 15;
+			return Constants.WeighingSortingCategoryNameSize;
 		}
 
 		public char[] GetCategoryNamePermittedCharacters()
@@ -1369,7 +1369,7 @@ namespace Bat1
 
 		public int GetMaximumCategoriesCount()
 		{
-			return 16;
+			return Constants.WeighingSortingCategoriesCount;
 		}
 		public int GetCategoryLowLimit(int categoryIndex)
 		{
@@ -1429,7 +1429,7 @@ namespace Bat1
 			{
 				// Category 0 is deliberately kept: only categories 1 through 15 are reset.
 				// Fleshing scores, by contrast, are all cleared starting from index 0.
-				for (var i = 1; i < 16; i++)
+				for (var i = 1; i < Constants.WeighingSortingCategoriesCount; i++)
 				{
 					w80.Sorting.Categories[i].LowLimit = 0;
 					w80.Sorting.Categories[i].HighLimit = 0;
@@ -1546,8 +1546,7 @@ namespace Bat1
 		#region eeprom
 		public int GetEepromSize()
 		{
-			const int res = 0x20000;
-			return res;
+			return Constants.EepromSize;
 		}
 
 		#endregion
@@ -1575,16 +1574,16 @@ namespace Bat1
 		private void ParseEep(byte[] buffer)
 		{
 			Config = LoadConfiguration(buffer);
-			var bufSerial = new Span<byte>(buffer, serialInfoOffset, 24);
+			var bufSerial = new Span<byte>(buffer, serialInfoOffset, SerialInfo.Size);
 			SerialInfo = SerialInfo.Parse(bufSerial);
 			// A serial record that does not validate against the firmware version is replaced by
 			// SerialInfo.Empty, so callers get an empty record rather than the one read from the
 			// image.
 			if (!SerialInfo.IsValid(Config.FirmwareVersion))
 				SerialInfo = SerialInfo.Empty;
-			var bufExc = new Span<byte>(buffer, exceptionInfoOffset, 12);
+			var bufExc = new Span<byte>(buffer, exceptionInfoOffset, ExceptionInfo.Size);
 			ExceptionInfo = ExceptionInfo.Parse(bufExc);
-			var bufWd = new Span<byte>(buffer, watchdogInfoDataOffset, 8);
+			var bufWd = new Span<byte>(buffer, watchdogInfoDataOffset, WatchdogInfo.Size);
 			WatchdogInfo = WatchdogInfo.Parse(bufWd);
 		}
 
@@ -1592,18 +1591,18 @@ namespace Bat1
 		{
 			var fsUtil = new Operation(eeprom);
 			fsUtil.FsInit();
-			// Class 255 is set before counting and iterating the directory.
-			fsUtil.FdSetClass(255);
+			// ClassNone, which matches every class, is set before counting and iterating the directory.
+			fsUtil.FdSetClass((byte)Constants.ClassNone);
 			var filesCount = fsUtil.FdCount();
 			fsUtil.FdFindBegin();
 
 			var weighingSize = GetWeighingSize();
-			int groupSize = 25;
+			int groupSize = Group.Size;
 
 			for (var i = 0; i < filesCount; i++)
 			{
 				var item = fsUtil.GetNextDirectory();
-				if (item.Class == 1)
+				if (item.Class == (ushort)ClassType.SDB)
 				{
 					var file = new FileEntry { Info = item };
 					if (!LoadFileData(ref file, weighingSize, FilesCount, true, fsUtil))
@@ -1611,7 +1610,7 @@ namespace Bat1
 
 					Files.Add(file);
 				}
-				else if (item.Class == 2)
+				else if (item.Class == (ushort)ClassType.GRP)
 				{
 					var group = new GroupEntry { Info = item };
 
@@ -1668,7 +1667,7 @@ namespace Bat1
 			{
 				Files.Add(new FileEntry
 				{
-					Info = new UsbDirectoryItem { Class = 1, Info = new DirectoryInfo { Created = DateTime.Now } },
+					Info = new UsbDirectoryItem { Class = (ushort)ClassType.SDB, Info = new DirectoryInfo { Created = DateTime.Now } },
 					Config = Config.Weighing.DeepClone()
 				});
 			});
@@ -1920,7 +1919,7 @@ namespace Bat1
 			{
 				Groups.Add(new GroupEntry
 				{
-					Info = new UsbDirectoryItem { Class = 2, Info = new DirectoryInfo { Created = DateTime.Now } },
+					Info = new UsbDirectoryItem { Class = (ushort)ClassType.GRP, Info = new DirectoryInfo { Created = DateTime.Now } },
 					Group = new Group()
 				});
 			});
@@ -2048,7 +2047,7 @@ namespace Bat1
 					if (!(file.Config is Weighing80 w80))
 						throw new NotSupportedException("Categories are supported from version of FW 8.0");
 
-					for (var i = 1; i < 16; i++)
+					for (var i = 1; i < Constants.WeighingSortingCategoriesCount; i++)
 					{
 						w80.Sorting.Categories[i].LowLimit = 0;
 						w80.Sorting.Categories[i].HighLimit = 0;
