@@ -98,8 +98,8 @@ namespace Bat1.Filesystem
             {
                 if (value == null)
                     throw new ArgumentNullException(nameof(value));
-                if (value.Length > 15)
-                    throw new ArgumentException($"String is longer than maximum allowed {15} characters.", nameof(value));
+                if (value.Length > FSConstants.FileDirectoryNameLength)
+                    throw new ArgumentException($"String is longer than maximum allowed {FSConstants.FileDirectoryNameLength} characters.", nameof(value));
                 // Only characters from the old-scale input set are accepted, so any name read from
                 // the image has to pass this check too.
                 if (!value.All((ch) => Constants.PermittedInputLetersOldScales.Contains(ch)))
@@ -118,8 +118,8 @@ namespace Bat1.Filesystem
             {
                 if (value == null)
                     throw new ArgumentNullException(nameof(value));
-                if (value.Length > 15)
-                    throw new ArgumentException($"String is longer than maximum allowed {15} characters.", nameof(value));
+                if (value.Length > FSConstants.FileDirectoryNoteLength)
+                    throw new ArgumentException($"String is longer than maximum allowed {FSConstants.FileDirectoryNoteLength} characters.", nameof(value));
                 if (!value.All((ch) => Constants.PermittedInputLetersOldScales.Contains(ch)))
                     throw new ArgumentException("String contains not allowed characters.", nameof(value));
                 this.note = value;
@@ -146,8 +146,8 @@ namespace Bat1.Filesystem
             // whose text is too long or holds a character outside the permitted set.
             DirectoryInfo result = new DirectoryInfo
             {
-                Name = reader.ReadAsciiConfigString(15),
-                Note = reader.ReadAsciiConfigString(15),
+                Name = reader.ReadAsciiConfigString(FSConstants.FileDirectoryNameLength),
+                Note = reader.ReadAsciiConfigString(FSConstants.FileDirectoryNoteLength),
                 Start = reader.ReadUInt16LittleEndian()
             };
             reader.ReadUInt16LittleEndian();
@@ -160,8 +160,8 @@ namespace Bat1.Filesystem
 
         internal static void Write(DirectoryInfo self, ref SpanWriter writer)
         {
-            writer.WriteAsciiConfigString(self.Name, 15);
-            writer.WriteAsciiConfigString(self.Note, 15);
+            writer.WriteAsciiConfigString(self.Name, FSConstants.FileDirectoryNameLength);
+            writer.WriteAsciiConfigString(self.Note, FSConstants.FileDirectoryNoteLength);
             writer.WriteUInt16LittleEndian(self.Start);
             writer.WriteUInt16LittleEndian(0);
             writer.WriteInt32LittleEndian(self.FileSize);
@@ -240,7 +240,7 @@ namespace Bat1.Filesystem
 
     public class GroupEntry
     {
-        private readonly byte[] fileIndex = new byte[199];
+        private readonly byte[] fileIndex = new byte[FSConstants.FilesMaximum];
 
         internal const int Size = 276;
 
@@ -264,7 +264,7 @@ namespace Bat1.Filesystem
 
     public class Group
     {
-        private readonly byte[] dataSet = new byte[25];
+        private readonly byte[] dataSet = new byte[Size];
 
         internal const int Size = 25;
 
@@ -349,8 +349,8 @@ namespace Bat1.Filesystem
         /// FAT (2 bytes per block) and data blocks.
         /// </summary>
         internal const int Size = FilesystemHeader.Size
-            + Constants.DirectoriesLimit * 4
-            + Constants.DirectoriesLimit * 44
+            + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size
+            + Constants.DirectoriesLimit * DirectoryInfo.Size
             + Constants.BlockCount * 2
             + Constants.BlockCount * Constants.BlockSize;
     }
@@ -376,17 +376,17 @@ namespace Bat1.Filesystem
         /// The file directory follows the 8-byte header and one 4-byte dictionary entry for each
         /// directory slot.
         /// </summary>
-        private static int FDIR_ADDRESS => Operation.FilesystemOffset + 8 + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size;
+        private static int FDIR_ADDRESS => Operation.FilesystemOffset + FilesystemHeader.Size + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size;
         /// <summary>
         /// The allocation table follows the directory and has 44 bytes for each directory slot.
         /// </summary>
-        private static int FAT_ADDRESS => Operation.FilesystemOffset + 8 + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size + Constants.DirectoriesLimit * DirectoryInfo.Size;
+        private static int FAT_ADDRESS => Operation.FilesystemOffset + FilesystemHeader.Size + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size + Constants.DirectoriesLimit * DirectoryInfo.Size;
         /// <summary>
         /// Data blocks follow the allocation table, which holds one 2-byte entry per block. Block
         /// numbers start at 1, so block n begins at this address plus (n - 1) * BlockSize.
         /// </summary>
-        private static readonly int FS_DATA_ADDRESS = Operation.FilesystemOffset + 8 + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size + Constants.DirectoriesLimit * DirectoryInfo.Size + Constants.BlockCount * 2;
-        private static int FDICT_ADDRESS => Operation.FilesystemOffset + 8;
+        private static readonly int FS_DATA_ADDRESS = Operation.FilesystemOffset + FilesystemHeader.Size + Constants.DirectoriesLimit * DirectoryDictionaryEntry.Size + Constants.DirectoriesLimit * DirectoryInfo.Size + Constants.BlockCount * 2;
+        private static int FDICT_ADDRESS => Operation.FilesystemOffset + FilesystemHeader.Size;
         private byte actualClass;
         private const int FS_OFFSET_INVALID = -1;
 
@@ -705,7 +705,7 @@ namespace Bat1.Filesystem
             return FS_OFFSET_INVALID;
         }
 
-        private DirectoryDictionaryEntry DictGet(int index) => DirectoryDictionaryEntry.Parse(this.EepLoadData(Operation.FDICT_ADDRESS + (index * 4), 4));
+        private DirectoryDictionaryEntry DictGet(int index) => DirectoryDictionaryEntry.Parse(this.EepLoadData(Operation.FDICT_ADDRESS + (index * DirectoryDictionaryEntry.Size), DirectoryDictionaryEntry.Size));
 
         private void FatInit()
         {
@@ -772,7 +772,7 @@ namespace Bat1.Filesystem
                 if (firstTime)
                 {
                     firstTime = false;
-                    if (address >= 131072)
+                    if (address >= Constants.EepromSize)
                         return false;
 
                     this.cursor = address;
@@ -780,7 +780,7 @@ namespace Bat1.Filesystem
 
                 this.eeprom[this.cursor++] = value;
                 address++;
-                if ((address % 256) == 0)
+                if ((address % Constants.EepromPageSize) == 0)
                     firstTime = true;
             }
 
