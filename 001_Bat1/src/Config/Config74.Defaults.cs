@@ -22,7 +22,7 @@ namespace Bat1.Config
             {
                 HardwareVersion = new Version(8, 4),
                 FirmwareVersion = new Version(7,4, 7),
-                ScaleName = "SCALE 1",
+                ScaleName = Constants.Bat1ScaleName,
                 LocaleInfo = new LocaleInfo
                 {
                     Country = Config.Country.International,
@@ -37,11 +37,11 @@ namespace Bat1.Config
                 },
                 UnitsInfo = new UnitsInfo
                 {
-                    Range = 30000,
+                    Range = Constants.UnitsKilogramRange,
                     Units = Syvilin.Bat.Common.Units.WeightUnits.kg,
-                    Decimals = 3,
-                    MaxDivision = 100,
-                    Division = 1
+                    Decimals = Constants.UnitsKilogramDecimals,
+                    MaxDivision = Constants.UnitsCommonMaxDivision,
+                    Division = Constants.UnitsCommonDivision
                 },
                 Sounds = new Sounds
                 {
@@ -52,24 +52,24 @@ namespace Bat1.Config
                     ToneKeyboard = BeepTone.Tone7,
                     EnableSpecial = true,
                     VolumeKeyboard = 2,
-                    VolumeSaving = 9
+                    VolumeSaving = Constants.VolumeMax
                 },
                 Display = new Display
                 {
                     DisplayMode = DisplayMode.Basic,
-                    DisplayContrast = 32,
+                    DisplayContrast = Constants.ContrastDefault,
                     BacklightMode = BacklightMode.Auto,
-                    BacklightIntensity = 9,
-                    BacklightDuration = 20
+                    BacklightIntensity = Constants.BacklightMaximum,
+                    BacklightDuration = Constants.BacklightDurationDefault
                 },
                 Printer = new Printer
                 {
-                    PaperWidth = 32,
+                    PaperWidth = Constants.PrinterPaperWidth,
                     CommunicationFormat = ComPortSettings.EightBitsNoParity,
-                    CommunicationSpeed = 9600
+                    CommunicationSpeed = Constants.PrinterSpeed
                 },
-                KeyboardTimeout = 180,
-                PowerOffTimeout = 900,
+                KeyboardTimeout = Constants.KeyboardTimeout,
+                PowerOffTimeout = Constants.PowerOffTimeout,
                 LastFile = 0,
                 EnableFileParameters = true,
                 PrinterProtocol = PrinterProtocol.TotalStatistics,
@@ -81,16 +81,16 @@ namespace Bat1.Config
                     Saving = new SavingParameters
                     {
                         Mode = SavingMode.Automatic,
-                        Filter = 10,
-                        StabilisationTime = 5,
-                        MinimumWeight = 100,
-                        StabilisationRange = 10
+                        Filter = Constants.SavingFilter,
+                        StabilisationTime = Constants.SavingStabilisation,
+                        MinimumWeight = Constants.SavingMinimumKilograms,
+                        StabilisationRange = Constants.SavingRange
                     }
                 },
                 StatisticParameters = new StatisticParameters
                 {
                     UniformityRange = 10,
-                    Histogram = new HistogramParameters { Mode = HistogramMode.Range, Range = 30, Step = 10 }
+                    Histogram = new HistogramParameters { Mode = HistogramMode.Range, Range = Constants.HistogramRange, Step = Constants.HistogramStep }
                 }
             };
 

@@ -21,10 +21,10 @@ namespace Bat1.Config
             {
                 FirmwareVersion = fw,
                 HardwareVersion = hw,
-                ScaleName = reader.ReadAsciiConfigString(15)
+                ScaleName = reader.ReadAsciiConfigString(Constants.ScaleNameLength)
             };
 
-            result.SetPassword(reader.ReadSpan(4).ToArray());
+            result.SetPassword(reader.ReadSpan(Constants.PasswordLength).ToArray());
             result.LocaleInfo = LocaleInfo.Read(ref reader);
             result.UnitsInfo = UnitsInfo.Read(ref reader);
             result.Sounds = Sounds.Read(ref reader);

@@ -27,10 +27,10 @@ namespace Bat1.Config
             {
                 FirmwareVersion = fw,
                 HardwareVersion = hw,
-                ScaleName = reader.ReadAsciiConfigString(15)
+                ScaleName = reader.ReadAsciiConfigString(Constants.ScaleNameLength)
             };
             // The password is always 4 raw bytes, and SetPassword rejects any other length.
-            config.SetPassword(reader.ReadSpan(4).ToArray());
+            config.SetPassword(reader.ReadSpan(Constants.PasswordLength).ToArray());
             config.LocaleInfo = LocaleInfo.Read(ref reader);
             config.UnitsInfo = UnitsInfo.Read(ref reader);
             config.Sounds = Sounds.Read(ref reader);
@@ -44,8 +44,8 @@ namespace Bat1.Config
             config.PrinterProtocol = reader.ReadEnum<PrinterProtocol>();
             // Reserved pad byte, written as 0x00 by ConfigBase.Write and discarded here.
             reader.ReadByte();
-            // This part is version specific: the 8.0 weighing block includes 10 sorting categories
-            // and 19 fleshing scores.
+            // This part is version specific: the 8.0 weighing block includes 16 sorting categories
+            // and 16 fleshing scores.
             config.Weighing = Weighing80.Read(ref reader);
             config.StatisticParameters = StatisticParameters.Read(ref reader);
 
@@ -76,7 +76,7 @@ namespace Bat1.Config
             {
                 HardwareVersion = new Version(8, 4),
                 FirmwareVersion = new Version(8, 0, 5),
-                ScaleName = "SCALE 1",
+                ScaleName = Constants.Bat1ScaleName,
                 LocaleInfo = new LocaleInfo
                 {
                     Country = Config.Country.International,
@@ -91,11 +91,11 @@ namespace Bat1.Config
                 },
                 UnitsInfo = new UnitsInfo
                 {
-                    Range = 30000,
+                    Range = Constants.UnitsKilogramRange,
                     Units = default(WeightUnits),
-                    Decimals = 3,
-                    MaxDivision = 100,
-                    Division = 1
+                    Decimals = Constants.UnitsKilogramDecimals,
+                    MaxDivision = Constants.UnitsCommonMaxDivision,
+                    Division = Constants.UnitsCommonDivision
                 },
                 Sounds = new Sounds
                 {
@@ -106,24 +106,24 @@ namespace Bat1.Config
                     ToneKeyboard = BeepTone.Tone7,
                     EnableSpecial = true,
                     VolumeKeyboard = 2,
-                    VolumeSaving = 9
+                    VolumeSaving = Constants.VolumeMax
                 },
                 Display = new Display
                 {
                     DisplayMode = DisplayMode.Basic,
-                    DisplayContrast = 32,
+                    DisplayContrast = Constants.ContrastDefault,
                     BacklightMode = BacklightMode.Auto,
-                    BacklightIntensity = 9,
-                    BacklightDuration = 20
+                    BacklightIntensity = Constants.BacklightMaximum,
+                    BacklightDuration = Constants.BacklightDurationDefault
                 },
                 Printer = new Printer
                 {
-                    PaperWidth = 32,
+                    PaperWidth = Constants.PrinterPaperWidth,
                     CommunicationFormat = ComPortSettings.EightBitsNoParity,
-                    CommunicationSpeed = 9600
+                    CommunicationSpeed = Constants.PrinterSpeed
                 },
-                KeyboardTimeout = 180,
-                PowerOffTimeout = 900,
+                KeyboardTimeout = Constants.KeyboardTimeout,
+                PowerOffTimeout = Constants.PowerOffTimeout,
                 LastFile = 0,
                 EnableFileParameters = true,
                 PrinterProtocol = PrinterProtocol.TotalStatistics,
@@ -135,16 +135,16 @@ namespace Bat1.Config
                     Saving = new SavingParameters
                     {
                         Mode = SavingMode.Automatic,
-                        Filter = 10,
-                        StabilisationTime = 5,
-                        MinimumWeight = 100,
-                        StabilisationRange = 10
+                        Filter = Constants.SavingFilter,
+                        StabilisationTime = Constants.SavingStabilisation,
+                        MinimumWeight = Constants.SavingMinimumKilograms,
+                        StabilisationRange = Constants.SavingRange
                     }
                 },
                 StatisticParameters = new StatisticParameters
                 {
                     UniformityRange = 10,
-                    Histogram = new HistogramParameters { Mode = HistogramMode.Range, Range = 30, Step = 10 }
+                    Histogram = new HistogramParameters { Mode = HistogramMode.Range, Range = Constants.HistogramRange, Step = Constants.HistogramStep }
                 }
             };
 

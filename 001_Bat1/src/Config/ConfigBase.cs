@@ -18,7 +18,7 @@ namespace Bat1.Config
         /// The password always holds exactly 4 bytes. GetPassword returns the stored array itself,
         /// so changes made by a caller are seen here.
         /// </summary>
-        private byte[] password = new byte[4];
+        private byte[] password = new byte[Constants.PasswordLength];
         private string scaleName;
         public Version FirmwareVersion { get; protected set; }
         public Version HardwareVersion { get; protected set; }
@@ -51,11 +51,11 @@ namespace Bat1.Config
             }
 
             // At most 15 characters, matching the 15-character field that Write emits.
-            if (name.Length > 15)
+            if (name.Length > Constants.ScaleNameLength)
             {
                 throw new ArgumentException(
                     string.Format(CultureInfo.CurrentCulture, Properties.Resources.ScaleNameTooLong,
-                        15), nameof(name));
+                        Constants.ScaleNameLength), nameof(name));
             }
 
             var allowedLetters = Constants.PermittedInputLeters;
@@ -86,7 +86,7 @@ namespace Bat1.Config
         public void SetPassword(byte[] value)
         {
             if (value == null) throw new ArgumentNullException(nameof(value));
-            if (value.Length != 4)
+            if (value.Length != Constants.PasswordLength)
                 throw new ArgumentException(
                     "Array size differs from requested size 4.",
                     nameof(value));
@@ -209,7 +209,7 @@ namespace Bat1.Config
             // The build number is truncated to one byte.
             writer.WriteByte((byte) self.FirmwareVersion.Build);
             writer.WriteByte(HardwareVersionRawValue(self.HardwareVersion));
-            writer.WriteAsciiConfigString(self.ScaleName, 15);
+            writer.WriteAsciiConfigString(self.ScaleName, Constants.ScaleNameLength);
             writer.WriteSpan(self.GetPassword());
             LocaleInfo.Write(self.LocaleInfo, ref writer);
             UnitsInfo.Write(self.UnitsInfo, ref writer);

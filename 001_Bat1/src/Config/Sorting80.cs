@@ -12,7 +12,7 @@ namespace Bat1.Config
     {
         internal const int Size = 652;
 
-        private readonly SortingCategory[] categories = new SortingCategory[16];
+        private readonly SortingCategory[] categories = new SortingCategory[Constants.WeighingSortingCategoriesCount];
         private readonly FleshingScore[] fleshingScores = new FleshingScore[16];
 
         public Span<SortingCategory> Categories => categories;

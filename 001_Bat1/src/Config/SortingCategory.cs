@@ -24,7 +24,7 @@ namespace Bat1.Config
             {
                 if (value == null) throw new ArgumentNullException(nameof(value));
                 // At most 15 characters are allowed, the width the field is written with.
-                if (value.Length > 15)
+                if (value.Length > Constants.WeighingSortingCategoryNameSize)
                 {
                     throw new ArgumentException(
                         "String is longer than maximum allowed 15 characters.",
@@ -46,7 +46,7 @@ namespace Bat1.Config
             {
                 LowLimit = reader.ReadInt32LittleEndian(),
                 HighLimit = reader.ReadInt32LittleEndian(),
-                Name = reader.ReadAsciiConfigString(15)
+                Name = reader.ReadAsciiConfigString(Constants.WeighingSortingCategoryNameSize)
             };
         }
 
@@ -54,7 +54,7 @@ namespace Bat1.Config
         {
             writer.WriteInt32LittleEndian(self.LowLimit);
             writer.WriteInt32LittleEndian(self.HighLimit);
-            writer.WriteAsciiConfigString(self.Name, 15);
+            writer.WriteAsciiConfigString(self.Name, Constants.WeighingSortingCategoryNameSize);
         }
     }
 }
