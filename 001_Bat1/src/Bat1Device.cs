@@ -12,6 +12,7 @@ using Bat1.Exceptions;
 using Bat1.Filesystem;
 using Bat1.Properties;
 using Bat1.Utils;
+using Bat1.Whitelabeling;
 using SpanDex;
 using Syvilin.Bat.Common;
 using Syvilin.Bat.Common.Units;
@@ -1558,14 +1559,11 @@ namespace Bat1
 		#region logo
 		public int GetLogoAddress()
 		{
-			const int res = 0x0800;
-			return res;
+			return 0x0800;
 		}
 		public int GetLogoSize()
 		{
-			// The logo is a 240x320 bitmap at 1 bit per pixel: 76800 / 8 = 9600 bytes.
-			const int res = 9600; // 240*320 = 76800 / 8 = 9600;
-			return res;
+			return Logo.Size;
 		}
 		#endregion
 

@@ -76,7 +76,7 @@ namespace Bat1.Diagnostic
 
     public class AccuStatLogger
     {
-        internal const int DataItemsMax = 508;
+        internal const int DataItemsMax = Constants.AccuLoggerSize;
         /// <summary>
         /// 508 records of 4 bytes each, 2032 bytes in total.
         /// </summary>

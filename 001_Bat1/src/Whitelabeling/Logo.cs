@@ -14,7 +14,7 @@ namespace Bat1.Whitelabeling
         /// </summary>
         internal const int Size = 9600;
 
-        public byte[,,] Data { get; private set; } = new byte[2, 20, 240];
+        public byte[,,] Data { get; private set; } = new byte[Constants.LogoPlanes, Constants.LogoRows, Constants.LogoWidth];
 
         /// <summary>
         /// Reads bytes plane by plane, then row by row, then column by column. Write uses the same
@@ -23,11 +23,11 @@ namespace Bat1.Whitelabeling
         internal static Logo Read(ref SpanReader reader)
         {
             var logo = new Logo();
-            for (int plane = 0; plane < 2; plane++)
+            for (int plane = 0; plane < Constants.LogoPlanes; plane++)
             {
-                for (int row = 0; row < 20; row++)
+                for (int row = 0; row < Constants.LogoRows; row++)
                 {
-                    for (int column = 0; column < 240; column++)
+                    for (int column = 0; column < Constants.LogoWidth; column++)
                     {
                         logo.Data[plane, row, column] = reader.ReadByte();
                     }
@@ -38,11 +38,11 @@ namespace Bat1.Whitelabeling
 
         internal static void Write(Logo self, ref SpanWriter writer)
         {
-            for (int plane = 0; plane < 2; plane++)
+            for (int plane = 0; plane < Constants.LogoPlanes; plane++)
             {
-                for (int row = 0; row < 20; row++)
+                for (int row = 0; row < Constants.LogoRows; row++)
                 {
-                    for (int column = 0; column < 240; column++)
+                    for (int column = 0; column < Constants.LogoWidth; column++)
                     {
                         writer.WriteByte(self.Data[plane, row, column]);
                     }
