@@ -144,8 +144,8 @@ namespace Bat1.Utils
             int d = ++p;
             if (IsLeapYear(y))
             {
-                if (d > DT_MIN) d--;
-                else if (d == DT_MIN) { Day = 29; Month = 2; return; }
+                if (d > 60) d--;
+                else if (d == 60) { Day = 29; Month = 2; return; }
             }
 
             m = 1;
