@@ -186,7 +186,7 @@ namespace Bat1
         /// </summary>
         internal static LocaleData Init(DateFormat dateFormat, char dateSeparator1, char dateSeparator2, TimeFormat timeFormat, DstType dstType, CodePage page= defaultCodePage, char timeSeparator = defaultTimeSeparator )
         {
-            var data = new LocaleData
+            return new LocaleData
             {
                 CodePage = page,
                 DateFormat = dateFormat,
@@ -196,8 +196,6 @@ namespace Bat1
                 TimeSeparator = timeSeparator,
                 DstType = dstType
             };
-
-            return data;
         }
     }
 

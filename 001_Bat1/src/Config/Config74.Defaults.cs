@@ -18,7 +18,7 @@ namespace Bat1.Config
         {
             // FirmwareVersion is set before ScaleName in this initializer, so the 7.x character
             // set is used to validate "SCALE 1".
-            var result = new Config74
+            return new Config74
             {
                 HardwareVersion = new Version(8, 4),
                 FirmwareVersion = new Version(7,4, 7),
@@ -93,9 +93,6 @@ namespace Bat1.Config
                     Histogram = new HistogramParameters { Mode = HistogramMode.Range, Range = Constants.HistogramRange, Step = Constants.HistogramStep }
                 }
             };
-
-            // The returned object is independent; every nested settings object is freshly created.
-            return result;
         }
     }
 }

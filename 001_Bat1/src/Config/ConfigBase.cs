@@ -146,8 +146,7 @@ namespace Bat1.Config
             var hardwareVersionMinor =
                 (int) char.GetNumericValue(hardwareVersion, 1);
 
-            var version = new Version(hardwareVersionMajor, hardwareVersionMinor);
-            return version;
+            return new Version(hardwareVersionMajor, hardwareVersionMinor);
         }
 
         /// <summary>

@@ -21,13 +21,12 @@ namespace Bat1.Config
 
         internal static Printer Read(ref SpanReader reader)
         {
-            var self = new Printer
+            return new Printer
             {
                 PaperWidth = reader.ReadByte(),
                 CommunicationFormat = reader.ReadEnum<ComPortSettings>(),
                 CommunicationSpeed = reader.ReadUInt16LittleEndian()
             };
-            return self;
         }
 
         internal static void Write(Printer self, ref SpanWriter writer)

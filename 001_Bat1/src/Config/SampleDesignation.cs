@@ -27,9 +27,7 @@ namespace Bat1.Config
         /// </summary>
         public static SampleDesignation MapTo(this byte value)
         {
-            var valByte = value;
-
-            if ((valByte & (byte) SampleFlag.FleshingScore) != 0)
+            if ((value & (byte) SampleFlag.FleshingScore) != 0)
             {
                 return new SampleDesignation
                 {
@@ -37,7 +35,7 @@ namespace Bat1.Config
                     Index = value & 0x0F
                 };
             }
-            else if ((valByte & (byte) SampleFlag.Category) != 0)
+            else if ((value & (byte) SampleFlag.Category) != 0)
             {
                 return new SampleDesignation
                 {
@@ -60,7 +58,7 @@ namespace Bat1.Config
         {
             if (self == null) throw new ArgumentNullException(nameof(self));
 
-            var r = self switch
+            return self switch
             {
                 SampleDesignation s when s.Flag == SampleFlag.Category ||
                                          s.Flag == SampleFlag.FleshingScore =>
@@ -69,7 +67,6 @@ namespace Bat1.Config
                     ),
                 _ => (byte) self.Flag
             };
-            return r;
         }
     }
 }

@@ -45,14 +45,12 @@ namespace Bat1.Config
 
         internal static SdbRecord Read(ref SpanReader reader)
         {
-            var record = new SdbRecord
+            return new SdbRecord
             {
                 timeStamp = reader.ReadInt32LittleEndian(),
                 Weight = reader.ReadInt32LittleEndian(),
                 Flag = SampleDesignation.SetFromRawValue(reader.ReadByte())
             };
-
-            return record;
         }
 
         internal static void Write(SdbRecord self, ref SpanWriter writer)

@@ -54,7 +54,7 @@ namespace Bat1.Config
         {
             writer.WriteByte((byte)self.Mode);
             // Three zero bytes pad the mode byte out to four, matching the skip in Read.
-            writer.WriteSpan(new[] { (byte)0x00, (byte)0x00, (byte)0x00 });
+            writer.WriteSpan(new byte[] { 0x00, 0x00, 0x00 });
 
             writer.WriteInt32LittleEndian(self.LowLimit);
             writer.WriteInt32LittleEndian(self.HighLimit);

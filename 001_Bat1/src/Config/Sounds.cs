@@ -28,7 +28,7 @@ namespace Bat1.Config
 
         internal static Sounds Read(ref SpanReader reader)
         {
-            var self = new Sounds
+            return new Sounds
             {
                 ToneDefault = reader.ReadEnum<BeepTone>(),
                 ToneLight = reader.ReadEnum<BeepTone>(),
@@ -39,8 +39,6 @@ namespace Bat1.Config
                 VolumeKeyboard = reader.ReadByte(),
                 VolumeSaving = reader.ReadByte()
             };
-
-            return self;
         }
 
         internal static void Write(Sounds self, ref SpanWriter writer)

@@ -189,14 +189,12 @@ namespace Bat1.Filesystem
 
         internal static UsbDirectoryItem Read(ref SpanReader reader)
         {
-            var result = new UsbDirectoryItem()
+            return new UsbDirectoryItem()
             {
                 Handle = reader.ReadUInt16LittleEndian(),
                 Class = reader.ReadUInt16LittleEndian(),
                 Info = DirectoryInfo.Read(ref reader)
             };
-
-            return result;
         }
     }
 
@@ -402,7 +400,7 @@ namespace Bat1.Filesystem
             this.FatInit();
             // Marks the descriptor as having no open file, so the first FsOpen does not try to
             // close anything.
-            this.filesystemDescripor.DirHandle = (byte)Constants.DirNone;
+            this.filesystemDescripor.DirHandle = Constants.DirNone;
         }
 
         public void FdSetClass(byte handle)
@@ -414,7 +412,7 @@ namespace Bat1.Filesystem
             for (int i = 0; i < Constants.DirectoriesLimit; i++)
             {
                 var item = this.DictGet(i);
-                if (item.Handle == (byte)Constants.DirNone)
+                if (item.Handle == Constants.DirNone)
                     break;
 
                 // ClassNone acts as a wildcard that counts every class.
@@ -435,11 +433,11 @@ namespace Bat1.Filesystem
                 var item = this.DictGet(this.currentItemIndex);
                 // A DirNone slot is returned too, so the caller sees the end of the list as
                 // DirNone.
-                if (item.Handle == (byte)Constants.DirNone || this.actualClass == (byte)Constants.ClassNone || this.actualClass == item.Class)
+                if (item.Handle == Constants.DirNone || this.actualClass == (byte)Constants.ClassNone || this.actualClass == item.Class)
                     return item.Handle;
             }
 
-            return (byte)Constants.DirNone;
+            return Constants.DirNone;
         }
 
         public byte FdGetClass(byte handle)
@@ -478,7 +476,7 @@ namespace Bat1.Filesystem
                 this.FdirSave(this.filesystemDescripor.DirHandle, this.filesystemDescripor.DirInfo);
             }
 
-            this.filesystemDescripor.DirHandle = (byte)Constants.DirNone;
+            this.filesystemDescripor.DirHandle = Constants.DirNone;
         }
 
         public bool FsRead(ref byte[] data, int size)
@@ -513,14 +511,12 @@ namespace Bat1.Filesystem
             var handle = this.FdFindNext();
             var cl = this.FdGetClass(handle);
 
-            var item = new UsbDirectoryItem()
+            return new UsbDirectoryItem()
             {
                 Handle = handle,
                 Class = cl,
                 Info = this.FdLoad(handle)
             };
-
-            return item;
         }
 
         /// <summary>
@@ -642,7 +638,7 @@ namespace Bat1.Filesystem
         private ushort TableGet(int index)
         {
             this.cursor = Operation.FAT_ADDRESS + (index * 2);
-            return (ushort)(this.eeprom[this.cursor++] | (ushort)(this.eeprom[this.cursor++] << 8));
+            return (ushort)(this.eeprom[this.cursor++] | (this.eeprom[this.cursor++] << 8));
         }
 
         private ushort FatNext(ushort index)
@@ -695,7 +691,7 @@ namespace Bat1.Filesystem
             {
                 var item = this.DictGet(i);
                 cl = item.Class;
-                if (item.Handle == (byte)Constants.DirNone)
+                if (item.Handle == Constants.DirNone)
                     return FS_OFFSET_INVALID;
 
                 if (item.Handle == handle)
@@ -720,7 +716,7 @@ namespace Bat1.Filesystem
             for (int i = 0; i < Constants.BlockCount; i++)
             {
                 // FAT entries are 16-bit little-endian values.
-                if ((ushort)(this.eeprom[this.cursor++] | (ushort)(this.eeprom[this.cursor++] << 8)) != Constants.FatFree)
+                if ((ushort)(this.eeprom[this.cursor++] | (this.eeprom[this.cursor++] << 8)) != Constants.FatFree)
                 {
                     lastFree = i;
                 }
@@ -747,10 +743,9 @@ namespace Bat1.Filesystem
         private bool EepMatchData(int Address, ReadOnlySpan<byte> Data)
         {
             this.cursor = Address;
-            var span = Data;
-            for (int i = 0; i < span.Length; i++)
+            for (int i = 0; i < Data.Length; i++)
             {
-                if (span[i] != this.eeprom[this.cursor++])
+                if (Data[i] != this.eeprom[this.cursor++])
                     return false;
             }
 
@@ -764,10 +759,9 @@ namespace Bat1.Filesystem
         private bool EepSaveData(int address, ReadOnlySpan<byte> data)
         {
             bool firstTime = true;
-            var span = data;
-            for (int i = 0; i < span.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
-                byte value = span[i];
+                byte value = data[i];
 
                 if (firstTime)
                 {

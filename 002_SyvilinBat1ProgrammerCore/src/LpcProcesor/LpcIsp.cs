@@ -677,9 +677,9 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
 
         private static int LineCrc(byte[] data, int size)
         {
-            int crc = 0, i = 0;
-            for (var j = 0; j < size; j++)
-                crc += data[i++];
+            int crc = 0;
+            for (var i = 0; i < size; i++)
+                crc += data[i];
 
             return crc;
         }
