@@ -40,8 +40,8 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
         {
             Description = "Initialization";
             Progress = 0.0;
-            bool atOnce = false;
-            bool once = false;
+            bool synchronized = false;
+            bool entered = false;
 
             StartTime = DateTime.Now;
 
@@ -54,7 +54,7 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
                 }
 
                 Progress = 0.45;
-                once = true;
+                entered = true;
 
                 if (!Synchronize())
                 {
@@ -62,18 +62,18 @@ namespace Syvilin.Bat1.Programmer.Core.LpcProcesor
                     continue;
                 }
                 Progress = 0.6;
-                atOnce = true;
+                synchronized = true;
 
                 break;
             }
 
             // Programming mode was never entered in any attempt, so there is nothing to reset.
-            if (!once)
+            if (!entered)
             {
                 return false;
             }
             // Entered programming but never synchronized; the target is reset before giving up.
-            if (!atOnce)
+            if (!synchronized)
             {
                 ResetTarget();
                 return false;

@@ -6,9 +6,9 @@ namespace System.Runtime.CompilerServices
         /// <summary>
         /// Stores the ref safety rules version given for the module.
         /// </summary>
-        public RefSafetyRulesAttribute(int m)
+        public RefSafetyRulesAttribute(int version)
         {
-            this.Version = m;
+            this.Version = version;
         }
     }
 }
