@@ -295,7 +295,7 @@ namespace Bat1.Connection
             }
 
             // Read CRC
-            length = 2;
+            length = DataPacketEnd.Size;
             // The trailer overwrites the buffer start, so it is parsed at offset 0; the header is
             // no longer needed at this point.
             count = connectionPort.Read(buffer, length);
